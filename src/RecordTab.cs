@@ -46,10 +46,10 @@ namespace EnregistreurRadio
             lvStations.Columns.Add("Adresse", 420);
             FillStations();
             var side = new FlowLayoutPanel { Dock = DockStyle.Right, FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Padding = new Padding(6, 0, 0, 0) };
-            side.Controls.Add(Btn("Ajouter une station…", (o, e) => EditStation(-1, new StationDialog(null))));
-            side.Controls.Add(Btn("Modifier…", (o, e) => { int i = SelectedStation; if (i >= 0) EditStation(i, new StationDialog(cfg.Stations[i])); }));
-            side.Controls.Add(Btn("Supprimer", (o, e) => { int i = SelectedStation; if (i >= 0) { cfg.Stations.RemoveAt(i); cfg.Save(); FillStations(); } }));
-            side.Controls.Add(Btn("Source audio de l'ordinateur…", (o, e) => EditStation(-1, new AudioSourceDialog())));
+            side.Controls.Add(YouTubeTab.Btn("Ajouter une station…", (o, e) => EditStation(-1, new StationDialog(null))));
+            side.Controls.Add(YouTubeTab.Btn("Modifier…", (o, e) => { int i = SelectedStation; if (i >= 0) EditStation(i, new StationDialog(cfg.Stations[i])); }));
+            side.Controls.Add(YouTubeTab.Btn("Supprimer", (o, e) => { int i = SelectedStation; if (i >= 0) { cfg.Stations.RemoveAt(i); cfg.Save(); FillStations(); } }));
+            side.Controls.Add(YouTubeTab.Btn("Source audio de l'ordinateur…", (o, e) => EditStation(-1, new AudioSourceDialog())));
             var grpS = new GroupBox { Text = "Stations", Dock = DockStyle.Top, Height = 190, Padding = new Padding(8) };
             grpS.Controls.Add(lvStations);
             grpS.Controls.Add(side);
@@ -79,7 +79,7 @@ namespace EnregistreurRadio
 
             var rowDir = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(0, 4, 0, 4) };
             rowDir.Controls.Add(UI.Lbl("Dossier :")); rowDir.Controls.Add(tbFolder);
-            rowDir.Controls.Add(Btn("…", (o, e) => Browse()));
+            rowDir.Controls.Add(YouTubeTab.Btn("…", (o, e) => Browse()));
             btnRecord.FlatAppearance.BorderSize = 0;
             btnRecord.Click += (o, e) => RecordSelected();
             rowDir.Controls.Add(btnRecord);
@@ -90,8 +90,8 @@ namespace EnregistreurRadio
             var grpR = new GroupBox { Text = "Enregistrements", Dock = DockStyle.Fill, Padding = new Padding(8) };
             grpR.Controls.Add(lv);
             var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
-            actions.Controls.Add(Btn("Arrêter", (o, e) => { foreach (ListViewItem it in lv.SelectedItems) ((Recording)it.Tag).Stop(); }));
-            actions.Controls.Add(Btn("Ouvrir le dossier", (o, e) => OpenFolder()));
+            actions.Controls.Add(YouTubeTab.Btn("Arrêter", (o, e) => { foreach (ListViewItem it in lv.SelectedItems) ((Recording)it.Tag).Stop(); }));
+            actions.Controls.Add(YouTubeTab.Btn("Ouvrir le dossier", (o, e) => OpenFolder()));
             grpR.Controls.Add(actions);
 
             // Docked controls added last are laid out first: the stations on top, then the rows.
@@ -104,12 +104,6 @@ namespace EnregistreurRadio
             timer.Start();
         }
 
-        static Button Btn(string t, EventHandler h)
-        {
-            var b = new Button { Text = t, AutoSize = true, MinimumSize = new Size(0, 28), Margin = new Padding(0, 0, 6, 4) };
-            b.Click += h;
-            return b;
-        }
 
         int SelectedStation => lvStations.SelectedIndices.Count > 0 ? lvStations.SelectedIndices[0] : -1;
 

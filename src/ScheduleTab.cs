@@ -38,9 +38,9 @@ namespace EnregistreurRadio
             lv.DoubleClick += (o, e) => Edit();
 
             var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(0, 6, 0, 0) };
-            actions.Controls.Add(Btn("Programmer…", (o, e) => Edit(null)));
-            actions.Controls.Add(Btn("Modifier…", (o, e) => Edit()));
-            actions.Controls.Add(Btn("Supprimer", (o, e) =>
+            actions.Controls.Add(YouTubeTab.Btn("Programmer…", (o, e) => Edit(null)));
+            actions.Controls.Add(YouTubeTab.Btn("Modifier…", (o, e) => Edit()));
+            actions.Controls.Add(YouTubeTab.Btn("Supprimer", (o, e) =>
             {
                 if (lv.SelectedItems.Count == 0) return;
                 cfg.Schedules.Remove((Schedule)lv.SelectedItems[0].Tag);
@@ -53,12 +53,6 @@ namespace EnregistreurRadio
             RefreshList();
         }
 
-        static Button Btn(string t, EventHandler h)
-        {
-            var b = new Button { Text = t, AutoSize = true, MinimumSize = new Size(0, 28), Margin = new Padding(0, 0, 6, 0) };
-            b.Click += h;
-            return b;
-        }
 
         public void RefreshList()
         {

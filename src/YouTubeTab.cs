@@ -208,7 +208,7 @@ namespace EnregistreurRadio {
             timer.Start();
         }
 
-        static Button Btn(string t, EventHandler h) {
+        internal static Button Btn(string t, EventHandler h) {
             var b = new Button { Text = t, AutoSize = true, MinimumSize = new Size(0, 28), Margin = new Padding(0, 0, 6, 0) };
             b.Click += h;
             return b;
