@@ -79,8 +79,11 @@ namespace EnregistreurRadio.Tests
         [InlineData("0.9.0", false)]
         public void UpdateCheckTellsOnlyOfANewerVersion(string version, bool told)
         {
+            var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
             var http = new HttpListener();
-            int port = 18000 + new Random().Next(1000);
             http.Prefixes.Add("http://127.0.0.1:" + port + "/");
             http.Start();
             new Thread(() =>
