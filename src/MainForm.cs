@@ -26,6 +26,10 @@ namespace EnregistreurRadio
         /// Set once the user has chosen to quit, so the closing handler no longer hides the window.
         /// </summary>
         bool quitting;
+        /// <summary>
+        /// Set while ShowWindow shows the still minimized window, so the Resize handler does not hide it again.
+        /// </summary>
+        bool restoring;
 
         public MainForm()
         {
@@ -59,7 +63,7 @@ namespace EnregistreurRadio
             tray.ContextMenuStrip = menu;
             tray.DoubleClick += (o, e) => ShowWindow();
 
-            Resize += (o, e) => { if (WindowState == FormWindowState.Minimized && cfg.MinimizeToTray) Hide(); };
+            Resize += (o, e) => { if (WindowState == FormWindowState.Minimized && cfg.MinimizeToTray && !restoring) Hide(); };
             scheduler.Tick += (o, e) => RunSchedules(DateTime.Now);
             scheduler.Start();
             Shown += (o, e) => Updater.CheckInBackground(this, cfg);
@@ -67,8 +71,10 @@ namespace EnregistreurRadio
 
         void ShowWindow()
         {
+            restoring = true;
             Show();
             if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+            restoring = false;
             Activate();
         }
 
@@ -126,7 +132,9 @@ namespace EnregistreurRadio
             foreach (var r in recordTab.Recordings) r.Stop();
             foreach (var r in recordTab.Recordings) r.Join(5000);
             youTubeTab.CancelAll();
-            cfg.Save();
+            // The folder boxes reach cfg only when left, and one may still have the focus.
+            recordTab.Save();
+            youTubeTab.Save();
             tray.Visible = false;
             tray.Dispose();
             base.OnFormClosing(e);

@@ -130,7 +130,7 @@ namespace EnregistreurRadio
         }
 
         /// <summary>Writes every option control to cfg, then saves.</summary>
-        void Save()
+        internal void Save()
         {
             cfg.FormatId = ((AudioFormat)cbFormat.SelectedItem).Id;
             cfg.Bitrate = UI.SelectedBitrate(cbBitrate);

@@ -36,7 +36,7 @@ namespace EnregistreurRadio
                 }
                 var m = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
                 string version = Convert.ToString(m["version"]);
-                if (new Version(version) <= new Version(CurrentVersion)) return null;
+                if (new Version(version) <= typeof(Updater).Assembly.GetName().Version) return null;
                 return new[] { version, Convert.ToString(m["url"]) };
             }
             catch { return null; }

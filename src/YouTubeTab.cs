@@ -227,7 +227,7 @@ namespace EnregistreurRadio {
         /// Reads every option control and writes all of them to cfg, so any handler can call it
         /// without knowing which setting changed.
         /// </summary>
-        void Save() {
+        internal void Save() {
             cfg.YtFormat = ((YtFormat)cbFormat.SelectedItem).Id;
             // Math.Max maps a SelectedIndex of -1 (nothing selected) to the first bitrate instead
             // of throwing.

@@ -74,9 +74,32 @@ namespace EnregistreurRadio.Tests
             Assert.True(s.Enabled);
         }
 
+        static TextBox BoxShowing(Control c, string text) =>
+            c is TextBox && c.Text == text ? (TextBox)c : c.Controls.Cast<Control>().Select(k => BoxShowing(k, text)).FirstOrDefault(b => b != null);
+
+        [Fact]
+        public void QuittingKeepsTheFoldersTypedInBothTabs()
+        {
+            string typed = TestEnv.NewDir(), typedYt = TestEnv.NewDir();
+            using (var f = StartOver(new Config { MinimizeToTray = false, YtFolder = TestEnv.NewDir() }))
+            {
+                f.Show();
+                var box = BoxShowing(f.recordTab, f.cfg.OutputFolder);
+                box.Focus();
+                box.Text = typed;
+                BoxShowing(f.tabs.TabPages[2], f.cfg.YtFolder).Text = typedYt;
+                f.Close();
+            }
+            var reloaded = Config.Load();
+            Assert.Equal(typed, reloaded.OutputFolder);
+            Assert.Equal(typedYt, reloaded.YtFolder);
+        }
+
         [Theory]
         [InlineData("99.0.0", true)]
         [InlineData("0.9.0", false)]
+        // The program's own version, 1.0.0, is not newer when the manifest writes it in four parts.
+        [InlineData("1.0.0.0", false)]
         public void UpdateCheckTellsOnlyOfANewerVersion(string version, bool told)
         {
             var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
