@@ -212,7 +212,12 @@ namespace EnregistreurRadio
                 if (File.Exists(FilePath)) File.Replace(tmp, FilePath, null);
                 else File.Move(tmp, FilePath);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // The user is told, so that changes are not lost without notice.
+                System.Windows.Forms.MessageBox.Show("Les réglages n'ont pas pu être enregistrés : " + ex.Message, "Enregistreur Radio Web",
+                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            }
         }
     }
 }

@@ -507,6 +507,9 @@ public sealed class Recording {
         if (ffSink != null) {
             try { ffIn.Close(); } catch { }
             try { if (!ffSink.WaitForExit(20000)) ffSink.Kill(); } catch { }
+            // The process and its stderr pipe are released now, not left to finalization.
+            try { ffSink.StandardError.Close(); } catch { }
+            ffSink.Dispose();
             ffSink = null; ffIn = null;
         }
         if (sinkPath != null) {
@@ -817,9 +820,8 @@ public sealed class Recording {
             CurrentFile = file;
 
             // Remaining seconds rounded up, at least 1: 90.2 s left gives -t 91.
-            string dur = Deadline.HasValue
-                ? " -t " + Math.Max(1, (int)Math.Ceiling((Deadline.Value - DateTime.Now).TotalSeconds))
-                : "";
+            int secs = Deadline.HasValue ? Math.Max(1, (int)Math.Ceiling((Deadline.Value - DateTime.Now).TotalSeconds)) : 0;
+            string dur = Deadline.HasValue ? " -t " + secs : "";
             // Deux sorties : le fichier, et le son décodé en mono 8 kHz
             // pour le vumètre, limitées à la même durée.
             string args = "-hide_banner -loglevel info -nostats "
@@ -869,8 +871,9 @@ public sealed class Recording {
             CurrentFile = "";
 
             if (stopRequested || DeadlinePassed) break;
-            // A clean exit with a deadline means the -t limit ended it.
-            if (exit == 0 && Deadline.HasValue) break; // durée atteinte
+            // A clean exit with a deadline means the -t limit ended it when ffmpeg's final report
+            // reached it; a stream that ended sooner is reconnected below.
+            if (exit == 0 && Deadline.HasValue && ReportedSeconds() >= secs - 1) break; // durée atteinte
 
             // Un flux qui tenait depuis longtemps doit repartir d'une base propre.
             if ((DateTime.Now - t0).TotalSeconds > 20) { everConnected = true; attempt = 0; }
@@ -927,6 +930,17 @@ public sealed class Recording {
                 return p.Length > 200 ? p.Substring(0, 200) : p;
         }
         return parts.Length > 0 ? parts[parts.Length - 1] : "ffmpeg s'est arrêté.";
+    }
+
+    /// <summary>
+    /// Seconds of the last "time=hh:mm:ss.xx" in ffmpeg's stderr (its final report), 0 without one.
+    /// </summary>
+    double ReportedSeconds() {
+        string s;
+        lock (ffErr) s = ffErr.ToString();
+        var m = System.Text.RegularExpressions.Regex.Match(s, @"time=(\d+):(\d+):(\d+(?:\.\d+)?)", System.Text.RegularExpressions.RegexOptions.RightToLeft);
+        return m.Success ? int.Parse(m.Groups[1].Value) * 3600 + int.Parse(m.Groups[2].Value) * 60
+            + double.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
     }
 
     // ------------------------------------------------------------------

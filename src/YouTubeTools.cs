@@ -98,16 +98,19 @@ namespace EnregistreurRadio
                     // so a failing update is retried at most once a day rather than on every call.
                     try
                     {
-                        var p = Process.Start(new ProcessStartInfo(YtDlp, "-U --no-colors")
+                        using (var p = Process.Start(new ProcessStartInfo(YtDlp, "-U --no-colors")
                         {
                             UseShellExecute = false, CreateNoWindow = true,
                             RedirectStandardOutput = true, RedirectStandardError = true
-                        });
-                        Job.Add(p);
-                        // Reading standard output to the end before waiting keeps the child
-                        // process from blocking on a full pipe.
-                        p.StandardOutput.ReadToEnd();
-                        if (!p.WaitForExit(120000)) p.Kill();
+                        }))
+                        {
+                            Job.Add(p);
+                            // Both outputs are read in the background, so the child process never
+                            // blocks on a full pipe and the two-minute limit still applies.
+                            p.BeginOutputReadLine();
+                            p.BeginErrorReadLine();
+                            if (!p.WaitForExit(120000)) p.Kill();
+                        }
                     }
                     catch { }
                     Stamp();
@@ -123,13 +126,15 @@ namespace EnregistreurRadio
         {
             try
             {
-                var p = Process.Start(new ProcessStartInfo(YtDlp, "--version")
+                using (var p = Process.Start(new ProcessStartInfo(YtDlp, "--version")
                 {
                     UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true
-                });
-                string v = p.StandardOutput.ReadToEnd().Trim();
-                p.WaitForExit(10000);
-                return v;
+                }))
+                {
+                    string v = p.StandardOutput.ReadToEnd().Trim();
+                    p.WaitForExit(10000);
+                    return v;
+                }
             }
             catch { return "?"; }
         }

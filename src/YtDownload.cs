@@ -266,7 +266,7 @@ namespace EnregistreurRadio
             p.WaitForExit();
             // The join is limited to 3 seconds so that a stuck reader cannot hang the worker.
             errThread.Join(3000);
-            return p.ExitCode;
+            try { return p.ExitCode; } finally { p.Dispose(); }
         }
 
         private void RunUrl()
@@ -500,6 +500,7 @@ namespace EnregistreurRadio
                     File.Delete(file); File.Move(tmp, file);
                 }
                 else if (File.Exists(tmp)) File.Delete(tmp);
+                p.Dispose();
             }
             catch { }
         }

@@ -175,11 +175,14 @@ namespace EnregistreurRadio.Tests
             }
         }
 
-        [Fact]
-        public void HlsIsHandedToFfmpegAndStopsAtTheDeadline()
+        [Theory]
+        [InlineData(12, 4, 1)]
+        // A stream that ends well before the deadline is reconnected.
+        [InlineData(2, 6, 2)]
+        public void HlsIsHandedToFfmpegAndStopsAtTheDeadline(int seconds, int deadline, int files)
         {
             string dir = TestEnv.NewDir();
-            FFmpeg.Start("-hide_banner -loglevel error -f lavfi -i sine=duration=12 -c:a aac -b:a 64k -f hls -hls_time 2 -hls_list_size 0 "
+            FFmpeg.Start("-hide_banner -loglevel error -f lavfi -i sine=duration=" + seconds + " -c:a aac -b:a 64k -f hls -hls_time 2 -hls_list_size 0 "
                 + FFmpeg.Quote(Path.Combine(dir, "index.m3u8")), false, false).WaitForExit();
             using (var srv = new Server((p, s) =>
             {
@@ -188,10 +191,11 @@ namespace EnregistreurRadio.Tests
                 s.Write(b, 0, b.Length);
             }))
             {
-                var r = Record(srv.Url + "/index.m3u8", TestEnv.NewDir(), "original", DateTime.Now.AddSeconds(4));
+                var r = Record(srv.Url + "/index.m3u8", TestEnv.NewDir(), "original", DateTime.Now.AddSeconds(deadline));
+                r.AutoReconnect = true;
                 Assert.True(r.Join(15000));
                 Assert.Equal("Terminé", r.Status);
-                Assert.Single(r.Files);
+                Assert.Equal(files, r.Files.Count);
                 Assert.EndsWith(".aac", r.Files[0]);
                 string info = Info(r.Files[0]);
                 Assert.Contains("Audio: aac", info);

@@ -1,6 +1,7 @@
 /*
- * The "Enregistrer" tab under Xvfb: a station pointing at a local audio file is selected and
- * "Enregistrer" pressed; the tab must start a Recording with its options that writes the file.
+ * The "Enregistrer" tab under Xvfb: a station pointing at a local audio file longer than the
+ * duration is selected and "Enregistrer" pressed; the tab must start a Recording with its options
+ * that writes the file.
  */
 using System;
 using System.Diagnostics;
@@ -20,7 +21,7 @@ namespace EnregistreurRadio.Tests
         {
             string dir = TestEnv.NewDir(), src = Path.Combine(dir, "sine.wav"), outDir = Path.Combine(dir, "sortie");
             var ff = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe"),
-                "-v quiet -f lavfi -i sine=d=2 -y " + FFmpeg.Quote(src)) { UseShellExecute = false });
+                "-v quiet -f lavfi -i sine=d=70 -y " + FFmpeg.Quote(src)) { UseShellExecute = false });
             ff.WaitForExit();
             var fmt = AudioFormat.All[AudioFormat.All.Length - 1];
             var cfg = new Config { OutputFolder = outDir, FormatId = fmt.Id, Bitrate = AudioFormat.Bitrates[0], DurationMinutes = 1 };

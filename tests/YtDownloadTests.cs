@@ -1,8 +1,8 @@
 /*
  * YouTube downloads through the program's own code, with the yt-dlp stand-in installed as the
  * YouTube module: a link to an MP3, a playlist with its .m3u8, a video that isn't there, the
- * search, the module's first install from files served on 127.0.0.1 and its refusal of a file
- * whose checksum differs, and OnLine's reading of the tagged lines.
+ * search, the module's first install from files served on 127.0.0.1, its daily self-update, and its
+ * refusal of a file whose checksum differs, and OnLine's reading of the tagged lines.
  */
 using System;
 using System.Collections.Generic;
@@ -134,6 +134,12 @@ namespace EnregistreurRadio.Tests
                 Assert.False(File.Exists(Path.Combine(YtTools.Folder, "deno.zip")));
                 Assert.Contains(steps, s => s.StartsWith("Installation du module YouTube : Deno…"));
                 Assert.Equal("2025.01.15", YtTools.Version());
+
+                // A daily self-update that writes much to its error output still ends.
+                File.WriteAllText(YtTools.YtDlp, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + FFmpeg.Quote(YtTools.YtDlp)).WaitForExit();
+                YtTools.ForceUpdate();
+                Assert.True(System.Threading.Tasks.Task.Run(() => YtTools.Ensure(s => { })).Wait(30000));
 
                 File.Delete(YtTools.YtDlp);
                 files["/SHA2-256SUMS"] = Encoding.UTF8.GetBytes(Sha(zip) + "  yt-dlp.exe\n");
