@@ -33,7 +33,7 @@ namespace EnregistreurRadio {
         readonly NotifyIcon tray;
 
         /// <summary>
-        /// Queue and history shared by AddLines, StartPending, Refresh2 and the action buttons; job
+        /// Queue and history shared by AddLines, StartPending, RefreshList and the action buttons; job
         /// callbacks reach it only through BeginInvoke, so it is read and changed on the UI thread
         /// here.
         /// </summary>
@@ -54,7 +54,7 @@ namespace EnregistreurRadio {
         readonly ListView lv = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, Dock = DockStyle.Fill, HeaderStyle = ColumnHeaderStyle.Nonclickable, OwnerDraw = true };
         readonly Label lblModule = new Label { AutoSize = true, ForeColor = Color.DimGray, Margin = new Padding(12, 9, 3, 3) };
         /// <summary>
-        /// Drives Refresh2, so job progress reaches the list by polling instead of the jobs
+        /// Drives RefreshList, so job progress reaches the list by polling instead of the jobs
         /// touching controls.
         /// </summary>
         readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 400 };
@@ -171,7 +171,7 @@ namespace EnregistreurRadio {
             lv.DrawItem += (o, e) => { };
             lv.DrawSubItem += (o, e) => {
                 if (e.ColumnIndex != 2) { e.DrawDefault = true; return; }
-                // Tag always holds the job attached when Refresh2 created the row.
+                // Tag always holds the job attached when RefreshList created the row.
                 var d = (YtDownload)e.Item.Tag;
                 DrawProgress(e.Graphics, e.Bounds, d, e.Item.Selected && lv.Focused);
             };
@@ -186,7 +186,7 @@ namespace EnregistreurRadio {
             actions.Controls.Add(Btn("Annuler", (o, e) => { foreach (ListViewItem it in lv.SelectedItems) ((YtDownload)it.Tag).Cancel(); }));
             actions.Controls.Add(Btn("Écouter", (o, e) => OpenFile()));
             actions.Controls.Add(Btn("Ouvrir le dossier", (o, e) => OpenFolder()));
-            actions.Controls.Add(Btn("Retirer les terminés", (o, e) => { items.RemoveAll(d => d.Done); Refresh2(); }));
+            actions.Controls.Add(Btn("Retirer les terminés", (o, e) => { items.RemoveAll(d => d.Done); RefreshList(); }));
             actions.Controls.Add(Btn("Mettre à jour yt-dlp", (o, e) => UpdateModule()));
             actions.Controls.Add(lblModule);
             grpL.Controls.Add(actions);
@@ -204,7 +204,7 @@ namespace EnregistreurRadio {
 
             lblModule.Text = YtTools.Installed ? "Module YouTube installé" : "Le module YouTube (≈ 60 Mo) sera installé au premier téléchargement.";
 
-            timer.Tick += (o, e) => Refresh2();
+            timer.Tick += (o, e) => RefreshList();
             timer.Start();
         }
 
@@ -340,10 +340,10 @@ namespace EnregistreurRadio {
             // Only the box's own submit clears the box and the list name, so search and clipboard
             // adds leave the user's typing alone.
             if (fromBox) { tbUrls.Clear(); tbPlName.Clear(); }
-            // Jobs are started before Refresh2 so that new rows show their started state right
+            // Jobs are started before RefreshList so that new rows show their started state right
             // away.
             StartPending();
-            Refresh2();
+            RefreshList();
         }
 
         /// <summary>
@@ -465,7 +465,7 @@ namespace EnregistreurRadio {
         }
 
         // ---------------- UI update ----------------
-        void Refresh2() {
+        void RefreshList() {
             // Maps each job to its existing row; this relies on each job being tagged on exactly
             // one row.
             var map = lv.Items.Cast<ListViewItem>().ToDictionary(i => (YtDownload)i.Tag, i => i);
