@@ -266,7 +266,7 @@ namespace EnregistreurRadio
             using (var resp = op.Response)
             {
                 var r = new Result { Name = resp.Header("icy-name") };
-                var parts = new System.Collections.Generic.List<string>();
+                var parts = new List<string>();
                 if (!string.IsNullOrEmpty(r.Name)) parts.Add("Station : " + r.Name);
                 if (!string.IsNullOrEmpty(resp.ContentType)) parts.Add("Type : " + resp.ContentType);
                 if (!string.IsNullOrEmpty(resp.Header("icy-br"))) parts.Add("Débit : " + resp.Header("icy-br") + " kb/s");
@@ -360,11 +360,11 @@ namespace EnregistreurRadio
             var ok = new Button { Text = "OK" };
             var cancel = new Button { Text = "Annuler", DialogResult = DialogResult.Cancel };
             Controls.Add(grid);
-            var barScheduler = UI.Buttons(cancel, ok);
-            Controls.Add(barScheduler);
+            var bar = UI.Buttons(cancel, ok);
+            Controls.Add(bar);
             AcceptButton = ok;
             CancelButton = cancel;
-            UI.Fit(this, grid, barScheduler);
+            UI.Fit(this, grid, bar);
 
             UI.FillFormats(format, s?.FormatId ?? defFormat);
             UI.FillBitrates(bitrate, s?.Bitrate ?? defBitrate);
@@ -482,11 +482,11 @@ namespace EnregistreurRadio
             var ok = new Button { Text = "OK" };
             var cancel = new Button { Text = "Annuler", DialogResult = DialogResult.Cancel };
             Controls.Add(grid);
-            var barAudio = UI.Buttons(cancel, ok);
-            Controls.Add(barAudio);
+            var bar = UI.Buttons(cancel, ok);
+            Controls.Add(bar);
             AcceptButton = ok;
             CancelButton = cancel;
-            UI.Fit(this, grid, barAudio);
+            UI.Fit(this, grid, bar);
 
             // An empty Id marks these two entries as the Windows defaults. The naming handler
             // below checks for that.
