@@ -374,11 +374,11 @@ public sealed class Recording {
         if (title == CurrentTitle) return;
         // True when an earlier title exists. While nothing is open yet, the title is only stored,
         // so the first file takes its name.
-        bool first = CurrentTitle.Length > 0;
+        bool hadTitle = CurrentTitle.Length > 0;
         CurrentTitle = title;
         // CurrentTitle is already updated, so the reopened file gets the new title in its name and
         // tags.
-        if (SplitByTitle && title.Length > 0 && (first || sinkPath != null)) {
+        if (SplitByTitle && title.Length > 0 && (hadTitle || sinkPath != null)) {
             if (rawSink != null || ffSink != null) {
                 CloseSink();
                 OpenSink();
@@ -721,7 +721,7 @@ public sealed class Recording {
                 }
                 levelQueue.Enqueue(max / 32768f);
                 // Drops the oldest levels first.
-                while (levelQueue.Count > 200) { float dummy; levelQueue.TryDequeue(out dummy); }
+                while (levelQueue.Count > 200) levelQueue.TryDequeue(out _);
                 n = 0;
             }
         } catch { }
@@ -975,8 +975,7 @@ public sealed class Recording {
         char[] bad = Path.GetInvalidFileNameChars();
         var sb = new System.Text.StringBuilder();
         foreach (char c in s) sb.Append(Array.IndexOf(bad, c) >= 0 || c < 0x20 ? '_' : c);
-        string res = System.Text.RegularExpressions.Regex.Replace(sb.ToString(), @"\s+", " ").Trim();
-        return res.TrimEnd('.');
+        return System.Text.RegularExpressions.Regex.Replace(sb.ToString(), @"\s+", " ").Trim().TrimEnd('.');
     }
 }
 
