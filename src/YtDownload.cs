@@ -170,7 +170,7 @@ namespace EnregistreurRadio
                 CollectionName = mc.Name;
                 // A user-given name wins if it still has characters after SafeName; the trimmed
                 // raw name is what gets displayed.
-                string cname = YtDownload.SafeName(PlaylistName).Length > 0 ? PlaylistName.Trim() : mc.Name;
+                string cname = SafeName(PlaylistName).Length > 0 ? PlaylistName.Trim() : mc.Name;
                 // A single song shows its own label; a collection shows, for example, "Album :
                 // Name (source, 12 chansons)".
                 Title = !IsCollection ? mc.Tracks[0].Display
@@ -229,7 +229,7 @@ namespace EnregistreurRadio
 
         private int RunProcess(string args)
         {
-            ProcessStartInfo info = new ProcessStartInfo(YtDlp(), args)
+            ProcessStartInfo info = new ProcessStartInfo(YtDlpPath(), args)
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -414,7 +414,7 @@ namespace EnregistreurRadio
         private string FindOnYouTube(TrackRef t, string folder, string baseName, string label)
         {
             // The query is "Artist - Title", or just the title when the artist is empty.
-            string a = (t.Artist.Length > 0 ? t.Artist + " - " : "") + t.Title;
+            string query = (t.Artist.Length > 0 ? t.Artist + " - " : "") + t.Title;
             string tpl = Path.Combine(folder, baseName.Replace("%", "%%") + ".%(ext)s");
 
             var searches = new List<string>();
@@ -429,14 +429,14 @@ namespace EnregistreurRadio
                 // whose own title has "Live" or "Remix" can still match. Each word is checked
                 // case-insensitively on word boundaries.
                 foreach (string bad in new string[] { "live", "karaoke", "cover", "8d", "slowed", "sped up", "nightcore", "remix", "instrumental" })
-                    if (a.IndexOf(bad, StringComparison.OrdinalIgnoreCase) < 0)
+                    if (query.IndexOf(bad, StringComparison.OrdinalIgnoreCase) < 0)
                         filters.Add("title !~= '(?i)\\b" + bad + "\\b'");
                 // The first pass looks at 8 search results and stops after the first one that
                 // passes every filter.
-                searches.Add("--max-downloads 1 --match-filters " + FFmpeg.Quote(string.Join(" & ", filters)) + " -- " + FFmpeg.Quote("ytsearch8:" + a));
+                searches.Add("--max-downloads 1 --match-filters " + FFmpeg.Quote(string.Join(" & ", filters)) + " -- " + FFmpeg.Quote("ytsearch8:" + query));
             }
             // The fallback takes the single top result with no filters at all.
-            searches.Add("--max-downloads 1 -- " + FFmpeg.Quote("ytsearch1:" + a));
+            searches.Add("--max-downloads 1 -- " + FFmpeg.Quote("ytsearch1:" + query));
 
             foreach (string search in searches)
             {
@@ -464,13 +464,13 @@ namespace EnregistreurRadio
                 string tmp = Path.Combine(Path.GetDirectoryName(file), "~tmp-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ext);
 
                 // -map 0 -c copy keeps every stream of the input without re-encoding it.
-                StringBuilder a = new StringBuilder("-hide_banner -loglevel error -nostdin -i ").Append(FFmpeg.Quote(file))
+                StringBuilder args = new StringBuilder("-hide_banner -loglevel error -nostdin -i ").Append(FFmpeg.Quote(file))
                     .Append(" -map 0 -c copy ");
                 // Empty values add no option, so ffmpeg keeps whatever the input already carries
                 // for that key.
                 Action<string, string> meta = delegate (string k, string v)
                 {
-                    if (!string.IsNullOrEmpty(v)) a.Append("-metadata ").Append(k).Append('=').Append(FFmpeg.Quote(v)).Append(' ');
+                    if (!string.IsNullOrEmpty(v)) args.Append("-metadata ").Append(k).Append('=').Append(FFmpeg.Quote(v)).Append(' ');
                 };
                 meta("title", t.Title);
                 meta("artist", t.Artist);
@@ -484,10 +484,10 @@ namespace EnregistreurRadio
                 // the service's track number, when there is one.
                 if (total > 1) meta("track", num + "/" + total); else if (t.Number > 0) meta("track", t.Number.ToString());
                 // Forces ID3v2.3 tags for MP3 output.
-                if (ext.Equals(".mp3", StringComparison.OrdinalIgnoreCase)) a.Append("-id3v2_version 3 ");
-                a.Append("-y ").Append(FFmpeg.Quote(tmp));
+                if (ext.Equals(".mp3", StringComparison.OrdinalIgnoreCase)) args.Append("-id3v2_version 3 ");
+                args.Append("-y ").Append(FFmpeg.Quote(tmp));
 
-                Process p = FFmpeg.Start(a.ToString(), false, false);
+                Process p = FFmpeg.Start(args.ToString(), false, false);
                 // Standard error is drained before waiting so that ffmpeg cannot block on a full
                 // pipe.
                 p.StandardError.ReadToEnd();
@@ -597,7 +597,6 @@ namespace EnregistreurRadio
             M3uPath = path;
         }
 
-        private static string YtDlp() { return YtDlpPath(); }
         /// <summary>
         /// A public replaceable delegate; the default reads YtTools.YtDlp each time it is called.
         /// </summary>
@@ -618,8 +617,7 @@ namespace EnregistreurRadio
             if (line.StartsWith("[ERW] "))
             {
                 // Skips the 6 characters of "[ERW] ".
-                string rest = line.Substring(6);
-                string[] p = rest.Split(new char[] { '|' }, 4);
+                string[] p = line.Substring(6).Split(new char[] { '|' }, 4);
                 double pct;
                 if (p.Length > 0 && double.TryParse(p[0].Trim().TrimEnd('%'), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out pct))
